@@ -1,0 +1,107 @@
+// Test helper: a host started on its own device folder for the SDK stand-in (MARVIS_DEVICE_DIR),
+// with eye images drawn in code.
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MantraSingleIrisService.Tests
+{
+    sealed class Rig : IDisposable
+    {
+        /// <summary>
+        /// The test device's serial; a test approves it itself where it needs an approved device.
+        /// </summary>
+        public const string Serial = "TEST-SERIAL-1";
+        public readonly string Folder;
+        public readonly HttpClient Client;
+        public readonly IrisService Service;
+        private readonly WebApplicationFactory<Program> _factory;
+
+        public Rig(string folder = null, params (string key, string value)[] settings)
+        {
+            Folder = folder ?? Directory.CreateTempSubdirectory().FullName;
+            Environment.SetEnvironmentVariable("MARVIS_DEVICE_DIR", Folder);
+            _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
+            {
+                foreach (var (key, value) in settings)
+                {
+                    builder.UseSetting(key, value);
+                }
+            });
+            Client = _factory.CreateClient();
+            Service = _factory.Services.GetRequiredService<IrisService>();
+        }
+
+        /// <summary>
+        /// Attaches a device whose eye is half dark and half light, 40 x 30 pixels; 0 and 255 rate
+        /// 100, 100 and 140 rate 16.
+        /// </summary>
+        public void Attach(string name, int dark = 0, int light = 255, string serial = Serial)
+        {
+            using (var eye = new Bitmap(40, 30))
+            {
+                for (int x = 0; x < 40; x++)
+                {
+                    for (int y = 0; y < 30; y++)
+                    {
+                        int grey = x < 20 ? dark : light;
+                        eye.SetPixel(x, y, Color.FromArgb(grey, grey, grey));
+                    }
+                }
+                eye.Save(Path.Combine(Folder, name + ".png"), ImageFormat.Png);
+            }
+            File.WriteAllText(Path.Combine(Folder, name + ".ini"),
+                $"Make=TestMake\nModel=TestModel\nSerialNo={serial}\nFirmware=2.1\nImage={name}.png\n");
+        }
+
+        public void Detach(string name)
+        {
+            File.Delete(Path.Combine(Folder, name + ".ini"));
+        }
+
+        public async Task<JsonElement> Send(string route, bool post = false)
+        {
+            var response = post ? await Client.PostAsync(route, null) : await Client.GetAsync(route);
+            return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        }
+
+        /// <summary>
+        /// Polls the status route until the check passes, for at most 20 seconds.
+        /// </summary>
+        public async Task<JsonElement> Until(Func<JsonElement, bool> check)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (true)
+            {
+                var status = await Send("/api/iris/status");
+                if (check(status))
+                {
+                    return status;
+                }
+                Assert.True(DateTime.UtcNow < deadline, "status never reached the awaited state: " + status);
+                await Task.Delay(100);
+            }
+        }
+
+        public Task<JsonElement> Until(string status, string model = null)
+        {
+            return Until(answer => answer.GetProperty("status").GetString() == status
+                && (model == null || answer.GetProperty("data").GetProperty("model").GetString() == model));
+        }
+
+        public void Dispose()
+        {
+            _factory.Dispose();
+            if (Directory.Exists(Folder))
+            {
+                Directory.Delete(Folder, true);
+            }
+        }
+    }
+}
