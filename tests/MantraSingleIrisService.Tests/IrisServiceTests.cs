@@ -45,10 +45,7 @@ namespace MantraSingleIrisService.Tests
         public async Task DeviceEvents_InitializeAddedDeviceAndClearItOnRemoval()
         {
             using var rig = new Rig();
-            rig.Service.devicelistnonclientkey.Add(Rig.Serial);
-            rig.Attach("AddedEye");
-
-            var status = await rig.Until("success");
+            var status = await rig.AttachApproved("AddedEye");
             Assert.Equal("device ready", status.GetProperty("message").GetString());
             var data = status.GetProperty("data");
             Assert.Equal("AddedEye", data.GetProperty("model").GetString());
@@ -63,12 +60,10 @@ namespace MantraSingleIrisService.Tests
         public async Task Status_IgnoresRemovalOfOtherDeviceAndDiscoversItAfterCurrentIsRemoved()
         {
             using var rig = new Rig();
-            rig.Service.devicelistnonclientkey.Add(Rig.Serial);
             // Attached one at a time, so that the last one added is the current device.
             foreach (var name in new[] { "EyeA", "EyeB", "EyeC" })
             {
-                rig.Attach(name);
-                await rig.Until("success", name);
+                await rig.AttachApproved(name);
             }
 
             rig.Detach("EyeA");
@@ -87,9 +82,7 @@ namespace MantraSingleIrisService.Tests
         public async Task DeviceInfo_ReportsTheInitializedDevice()
         {
             using var rig = new Rig();
-            rig.Service.devicelistnonclientkey.Add(Rig.Serial);
-            rig.Attach("InfoEye");
-            await rig.Until("success");
+            await rig.AttachApproved("InfoEye");
 
             var info = await rig.Send(DeviceInfo);
             Assert.True(info.GetProperty("IsConnected").GetBoolean());
@@ -110,9 +103,7 @@ namespace MantraSingleIrisService.Tests
         public async Task Capture_ReturnsTheEyeAsBmpWithItsQuality()
         {
             using var rig = new Rig();
-            rig.Service.devicelistnonclientkey.Add(Rig.Serial);
-            rig.Attach("CaptureEye");
-            await rig.Until("success");
+            await rig.AttachApproved("CaptureEye");
 
             var capture = await rig.Send(Capture, post: true);
             Assert.Equal("success", capture.GetProperty("status").GetString());
@@ -134,9 +125,7 @@ namespace MantraSingleIrisService.Tests
         public async Task Quality_IsClampedAndALowerMinimumLetsADimEyeBeCaptured()
         {
             using var rig = new Rig(null, ("FingerprintService:CaptureTimeoutMs", "1000"));
-            rig.Service.devicelistnonclientkey.Add(Rig.Serial);
-            rig.Attach("DimEye", dark: 100, light: 140);
-            await rig.Until("success");
+            await rig.AttachApproved("DimEye", 100, 140);
 
             Assert.Equal("CAPTURE_TIMEOUT", (await rig.Send(Capture, post: true)).GetProperty("errorCode").GetString());
 
@@ -168,9 +157,7 @@ namespace MantraSingleIrisService.Tests
         public async Task ImageHelpers_GiveTheLastCaptureAndItsBase64()
         {
             using var rig = new Rig();
-            rig.Service.devicelistnonclientkey.Add(Rig.Serial);
-            rig.Attach("HelperEye");
-            await rig.Until("success");
+            await rig.AttachApproved("HelperEye");
 
             var irisData = new IrisData();
             Assert.NotEqual(0, rig.Service.GetImage(ref irisData, IMAGE_FORMAT.MARVIS_BITMAP_IMAGE));
@@ -202,17 +189,14 @@ namespace MantraSingleIrisService.Tests
         public async Task Capture_FailsToStartOnAGoneDeviceAndErrsWhenItGoesMidCapture()
         {
             using var rig = new Rig();
-            rig.Service.devicelistnonclientkey.Add(Rig.Serial);
-            rig.Attach("LostEye", dark: 100, light: 140);
-            await rig.Until("success");
+            await rig.AttachApproved("LostEye", 100, 140);
 
             // Called at once, before the SDK's next look reports the removal to the service.
             rig.Detach("LostEye");
             Assert.Equal("CAPTURE_START_FAILED", ErrorCode(await rig.Service.CaptureIris()));
 
             await rig.Until("Disconnected");
-            rig.Attach("LostEye", dark: 100, light: 140);
-            await rig.Until("success");
+            await rig.AttachApproved("LostEye", 100, 140);
             // The dim eye never reaches the minimum, so the capture is still running when it goes.
             var capture = rig.Service.CaptureIris();
             rig.Detach("LostEye");
@@ -223,9 +207,7 @@ namespace MantraSingleIrisService.Tests
         public async Task SecondService_OnAHeldDeviceReportsAlreadyOpened()
         {
             using var first = new Rig();
-            first.Service.devicelistnonclientkey.Add(Rig.Serial);
-            first.Attach("SharedEye");
-            await first.Until("success");
+            await first.AttachApproved("SharedEye");
 
             using var second = new Rig(first.Folder);
             second.Service.devicelistnonclientkey.Add(Rig.Serial);

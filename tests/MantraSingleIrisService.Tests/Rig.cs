@@ -60,6 +60,17 @@ namespace MantraSingleIrisService.Tests
                 $"Make=TestMake\nModel=TestModel\nSerialNo={serial}\nFirmware=2.1\nImage={name}.png\n");
         }
 
+        /// <summary>
+        /// Approves the test serial in this service, attaches a device with it and waits until
+        /// the service reports that device ready.
+        /// </summary>
+        public Task<JsonElement> AttachApproved(string name, int dark = 0, int light = 255)
+        {
+            Service.devicelistnonclientkey.Add(Serial);
+            Attach(name, dark, light);
+            return Until("success", name);
+        }
+
         public void Detach(string name)
         {
             File.Delete(Path.Combine(Folder, name + ".ini"));
