@@ -62,6 +62,10 @@ namespace MantraSingleIrisService
         /// the null-conditional calls there do nothing once CaptureIris has cleared it.
         /// </summary>
         private TaskCompletionSource<object> _captureCompletionSource;
+        /// <summary>
+        /// Lets one CaptureIris call at a time use _captureCompletionSource.
+        /// </summary>
+        private readonly SemaphoreSlim _captureGate = new SemaphoreSlim(1, 1);
         private bool _disposed;
         /// <summary>
         /// Init result code treated as the device being already open: DiscoverConnectedDevices
@@ -502,7 +506,7 @@ namespace MantraSingleIrisService
                             // Safely log device info with validation
                             var firmware = _deviceInfo.Firmware?.Split('.');
                             _logger.LogInformation($"Device Info - Serial: {_deviceInfo.SerialNo}, Make: {_deviceInfo.Make}, " + 
-                                $"Model: {_deviceInfo.Model}, Firmware: {firmware?[0]}.{firmware?[1]}, " +
+                                $"Model: {_deviceInfo.Model}, Firmware: {firmware?[0]}.{firmware?.ElementAtOrDefault(1)}, " +
                                 $"Resolution: {_deviceInfo.Width}x{_deviceInfo.Height}");
                             return true;
                         }
@@ -545,8 +549,7 @@ namespace MantraSingleIrisService
         /// Returns an anonymous error object for a missing device, a failed initialization, a
         /// failed start, a timeout or an exception. On success it returns the irisresponse that
         /// OnCaptureCompleted places in the completion source. Overlapping calls share the single
-        /// completion-source field, so each call replaces the source the previous one is waiting
-        /// on.
+        /// completion-source field, so each call waits for the previous one to finish with it.
         /// </summary>
         public async Task<object> CaptureIris()
         {
@@ -572,6 +575,7 @@ namespace MantraSingleIrisService
                 }
 
                 // Set up completion source for async operation
+                await _captureGate.WaitAsync();
                 _captureCompletionSource = new TaskCompletionSource<object>();
                 var captureTask = _captureCompletionSource.Task;
                 // The timeout starts before StartCapture, so the time spent starting the capture
@@ -615,6 +619,7 @@ namespace MantraSingleIrisService
                 {
                     // Clean up
                     _captureCompletionSource = null;
+                    _captureGate.Release();
                 }
             }
             catch (Exception ex)

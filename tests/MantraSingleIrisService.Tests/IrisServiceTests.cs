@@ -97,12 +97,18 @@ namespace MantraSingleIrisService.Tests
             Assert.Equal(30, properties.GetProperty("Height").GetInt32());
             Assert.Equal(55, properties.GetProperty("ImageQuality").GetInt32());
             Assert.Equal(90, properties.GetProperty("UpperQuality").GetInt32());
+
+            // A firmware string without a dot initializes as well.
+            rig.Attach("PlainEye", firmware: "7");
+            await rig.Until("success", "PlainEye");
+            await Task.Delay(2500); // past the retries a failed attempt would start
+            Assert.Equal("7", (await rig.Send(DeviceInfo)).GetProperty("DeviceProperties").GetProperty("Firmware").GetString());
         }
 
         [Fact]
         public async Task Capture_ReturnsTheEyeAsBmpWithItsQuality()
         {
-            using var rig = new Rig();
+            using var rig = new Rig(null, ("FingerprintService:CaptureTimeoutMs", "3000"));
             await rig.AttachApproved("CaptureEye");
 
             var capture = await rig.Send(Capture, post: true);
@@ -119,6 +125,16 @@ namespace MantraSingleIrisService.Tests
             Assert.Equal("CaptureEye", data.GetProperty("model").GetString());
             Assert.Equal("TestMake", data.GetProperty("manufacturer").GetString());
             Assert.Equal(Rig.Serial, data.GetProperty("serialNumber").GetString());
+
+            // Two calls close together each get their own capture: both start on a dim eye, which
+            // then turns bright.
+            string eye = Path.Combine(rig.Folder, "CaptureEye.png");
+            File.Copy(eye, eye + ".bright");
+            rig.Attach("CaptureEye", 100, 140);
+            var both = Task.WhenAll(rig.Send(Capture, post: true), rig.Send(Capture, post: true));
+            await Task.Delay(500);
+            File.Move(eye + ".bright", eye, true);
+            Assert.All(await both, answer => Assert.Equal("success", answer.GetProperty("status").GetString()));
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace MantraSingleIrisService.Tests
         /// Attaches a device whose eye is half dark and half light, 40 x 30 pixels; 0 and 255 rate
         /// 100, 100 and 140 rate 16.
         /// </summary>
-        public void Attach(string name, int dark = 0, int light = 255, string serial = Serial)
+        public void Attach(string name, int dark = 0, int light = 255, string serial = Serial, string firmware = "2.1")
         {
             using (var eye = new Bitmap(40, 30))
             {
@@ -57,7 +57,7 @@ namespace MantraSingleIrisService.Tests
                 eye.Save(Path.Combine(Folder, name + ".png"), ImageFormat.Png);
             }
             File.WriteAllText(Path.Combine(Folder, name + ".ini"),
-                $"Make=TestMake\nModel=TestModel\nSerialNo={serial}\nFirmware=2.1\nImage={name}.png\n");
+                $"Make=TestMake\nModel=TestModel\nSerialNo={serial}\nFirmware={firmware}\nImage={name}.png\n");
         }
 
         /// <summary>
