@@ -149,7 +149,17 @@ namespace MarVis_Auth
                         OnCaptureCompleted?.Invoke(new CaptureData { ErrorCode = error });
                         return;
                     }
-                    var eye = LoadEye(ReadIni(path));
+                    Bitmap eye;
+                    try
+                    {
+                        eye = LoadEye(ReadIni(path));
+                    }
+                    catch (IOException)
+                    {
+                        // The device went away between the check above and this read.
+                        OnCaptureCompleted?.Invoke(new CaptureData { ErrorCode = DEVICE_NOT_READY });
+                        return;
+                    }
                     int quality = Rate(eye);
                     OnPreview?.Invoke(new CaptureData { AutoCaptureBitmap = eye, Quality = quality });
                     if (quality >= minQuality)
