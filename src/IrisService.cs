@@ -843,7 +843,7 @@ namespace MantraSingleIrisService
                     }
 
                     // Convert images to base64
-                    string leftIriesBase64 = (leftBytes != null && leftBytes.Length > 0) ? Convert.ToBase64String(leftBytes) : "";
+                    string leftIrisBase64 = (leftBytes != null && leftBytes.Length > 0) ? Convert.ToBase64String(leftBytes) : "";
                     string rightIrisBase64 = (rightBytes != null && rightBytes.Length > 0) ? Convert.ToBase64String(rightBytes) : "";
 
                     // Prepare the final response
@@ -853,7 +853,7 @@ namespace MantraSingleIrisService
                         message = "Iris Captured Successfully",
                         data = new irisData
                         {
-                            lefteyeBase64 = leftIriesBase64,
+                            lefteyeBase64 = leftIrisBase64,
                             righteyeBase64 = rightIrisBase64,
                             qualityScore = captureData.Quality.ToString(),
                             model = string.IsNullOrEmpty(_deviceName) ? "" : _deviceName,
