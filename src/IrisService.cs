@@ -679,7 +679,6 @@ namespace MantraSingleIrisService
                         _isDeviceConnected = true; // Assume still connected if we have a device name
                     }
 
-                    data data = new data();
                     string errorMessage = "";
                     // -1 means Init was never called and 0 means it succeeded, so only real
                     // failure codes get a description.
@@ -857,7 +856,7 @@ namespace MantraSingleIrisService
                             righteyeBase64 = rightIrisBase64,
                             qualityScore = captureData.Quality.ToString(),
                             model = string.IsNullOrEmpty(_deviceName) ? "" : _deviceName,
-                            manufacturer = string.IsNullOrEmpty(_deviceInfo.Make) ? "" : _deviceInfo.Make.ToString(),
+                            manufacturer = string.IsNullOrEmpty(_deviceInfo.Make) ? "" : _deviceInfo.Make,
                             serialNumber = _deviceInfo.SerialNo.ToString(),
                         }
                     };
@@ -891,7 +890,7 @@ namespace MantraSingleIrisService
             {
                 return (bytes != null && bytes.Length > 0) ? Convert.ToBase64String(bytes) : "";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -915,7 +914,7 @@ namespace MantraSingleIrisService
             }
             if (iResult != 0)
             {
-                _logger.LogError(("Scanner.GetImage() : " + _marvisEnroll.GetErrDescription(iResult)));
+                _logger.LogError("Scanner.GetImage() : " + _marvisEnroll.GetErrDescription(iResult));
             }
             return iResult;
 
