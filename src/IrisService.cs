@@ -807,7 +807,7 @@ namespace MantraSingleIrisService
             {
                 _logger.LogInformation("Iris capture completed");
 
-                if (captureData == null || (captureData.AutoCaptureBitmap == null && captureData.AutoCaptureBitmap == null))
+                if (captureData == null || captureData.AutoCaptureBitmap == null)
                 {
                     string errorMsg = "No iris data received";
                     // When captureData is null the null-conditional yields null, and null != 0 is
