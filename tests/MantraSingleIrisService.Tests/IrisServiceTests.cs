@@ -211,7 +211,7 @@ namespace MantraSingleIrisService.Tests
             rig.Detach("LostEye");
             Assert.Equal("CAPTURE_START_FAILED", ErrorCode(await rig.Service.CaptureIris()));
 
-            await rig.Until("Disconnected");
+            await rig.Until(info => !info.TryGetProperty("IsConnected", out _), DeviceInfo); // refused once the removal is heard
             await rig.AttachApproved("LostEye", 100, 140);
             // The dim eye never reaches the minimum, so the capture is still running when it goes.
             var capture = rig.Service.CaptureIris();

@@ -62,13 +62,16 @@ namespace MantraSingleIrisService.Tests
 
         /// <summary>
         /// Approves the test serial in this service, attaches a device with it and waits until
-        /// the service reports that device ready.
+        /// the service reports that device ready. It waits on the device info first, since a status
+        /// call before the added event starts discoveries that clear the flags again later.
         /// </summary>
-        public Task<JsonElement> AttachApproved(string name, int dark = 0, int light = 255)
+        public async Task<JsonElement> AttachApproved(string name, int dark = 0, int light = 255)
         {
             Service.devicelistnonclientkey.Add(Serial);
             Attach(name, dark, light);
-            return Until("success", name);
+            await Until(info => info.TryGetProperty("IsInitialized", out var ready) && ready.GetBoolean()
+                && info.GetProperty("DeviceName").GetString() == name, "/api/iris/deviceinfo");
+            return await Until("success", name);
         }
 
         public void Detach(string name)
@@ -83,27 +86,27 @@ namespace MantraSingleIrisService.Tests
         }
 
         /// <summary>
-        /// Polls the status route until the check passes, for at most 20 seconds.
+        /// Polls the route until the check passes, for at most 20 seconds.
         /// </summary>
-        public async Task<JsonElement> Until(Func<JsonElement, bool> check)
+        public async Task<JsonElement> Until(Func<JsonElement, bool> check, string route = "/api/iris/status")
         {
             var deadline = DateTime.UtcNow.AddSeconds(20);
             while (true)
             {
-                var status = await Send("/api/iris/status");
-                if (check(status))
+                var answer = await Send(route);
+                if (check(answer))
                 {
-                    return status;
+                    return answer;
                 }
-                Assert.True(DateTime.UtcNow < deadline, "status never reached the awaited state: " + status);
+                Assert.True(DateTime.UtcNow < deadline, route + " never reached the awaited state: " + answer);
                 await Task.Delay(100);
             }
         }
 
-        public Task<JsonElement> Until(string status, string model = null)
+        public Task<JsonElement> Until(string status, string model)
         {
             return Until(answer => answer.GetProperty("status").GetString() == status
-                && (model == null || answer.GetProperty("data").GetProperty("model").GetString() == model));
+                && answer.GetProperty("data").GetProperty("model").GetString() == model);
         }
 
         public void Dispose()
